@@ -22,8 +22,8 @@ namespace JalviTo
 			if (args != null && args.Length >= 2)
 			{
                 // The library constructor runs the server at once with the parent and pipe
-                // arguments; three arguments are read, so exactly two would throw.
-                QvLanvozaAnalyticsServer server = new QvLanvozaAnalyticsServer(args[0], args[1], args[2]);
+                // arguments; the third, the command, is optional.
+                QvLanvozaAnalyticsServer server = new QvLanvozaAnalyticsServer(args[0], args[1], args.Length > 2 ? args[2] : null);
 
             }
             else if (args != null && args.Length == 0) {

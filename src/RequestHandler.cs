@@ -46,7 +46,7 @@ namespace JalviTo
 
             string tableName = query_;
             // The whole query text is passed as the table name with the "execute" action.
-            Response response = Utils.executeRequest(serverUrl, tableName, "execute", false);
+            CsvStreamReader response = Utils.executeRequest(serverUrl, tableName, "execute", false);
             List<QvxTable> tables = response.getTables();
 
             return tables;
