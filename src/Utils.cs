@@ -303,10 +303,7 @@ namespace JalviTo {
                 if (!"GA".Equals(hello)) {
                     throw new QvxPleaseSendReplyException(QvxResult.QVX_SYNTAX_ERROR, "The program running on port " + LOCAL_SERVER_PORT + " is not GeoAnalytics Plus. Please reinstall GeoAnalytic Plus and change port");
                 }
-                // Clears what the reader buffered past the handshake line before peeking at the
-                // network stream. The server's reply must not have arrived in the same read as the
-                // handshake, or those bytes are lost.
-                readerStream.DiscardBufferedData();
+                // Peeks at the reply, which may already be buffered with the handshake line.
                 int peek = readerStream.Peek();
                 // The server may answer with a line starting with '*' (character code 42) instead
                 // of data; that line is its error text and becomes the exception message. Any

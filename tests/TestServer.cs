@@ -15,14 +15,14 @@ namespace JalviTo.Tests
     sealed class TestServer : IDisposable
     {
         private readonly HttpListener listener_ = new HttpListener();
-        private readonly Func<string, string, Tuple<int, string>> answer_;
+        public Func<string, string, Tuple<int, string>> Answer;
         public readonly List<string> Requests = new List<string>();
         public readonly string Url;
 
         public TestServer(Func<string, string, Tuple<int, string>> answer)
         {
-            answer_ = answer;
-            Url = "http://localhost:" + FreePort() + "";
+            Answer = answer;
+            Url = "http://localhost:" + FreePort();
             listener_.Prefixes.Add(Url + "/");
             listener_.Start();
             new Thread(serve) { IsBackground = true }.Start();
@@ -57,7 +57,7 @@ namespace JalviTo.Tests
                 string path = context.Request.Url.AbsolutePath;
                 string action = path.Substring(path.LastIndexOf('/') + 1);
                 lock (Requests) Requests.Add(action + " " + context.Request.Url.Query + " " + body);
-                Tuple<int, string> answer = answer_(action, body);
+                Tuple<int, string> answer = Answer(action, body);
                 byte[] bytes = Encoding.UTF8.GetBytes(answer.Item2);
                 context.Response.StatusCode = answer.Item1;
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);

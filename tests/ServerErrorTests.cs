@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using QlikView.Qvx.QvxLibrary;
+using Xunit;
+
+namespace JalviTo.Tests
+{
+    /// <summary>
+    /// Job 9, the local server over TCP, and job 10, the server's errors.
+    /// </summary>
+    public class ServerErrorTests
+    {
+        private const string CAPABILITIES = "{\"version\":\"1.3\",\"operations\":[],\"dataSources\":[]}";
+
+        [Fact]
+        public void LocalServerAnswersCapabilitiesAndDataLoadsAfterTheHandshake()
+        {
+            using (LocalServer local = new LocalServer(action => "GA\n" + (action == "capabilities" ? CAPABILITIES : DataLoadTests.TwoTables("Areas9"))))
+            {
+                Assert.Equal(CAPABILITIES, Utils.capabilitiesRequest("local", false));
+
+                QvLanvozaAnalyticsConnection connection = new QvLanvozaAnalyticsConnection();
+                connection.MParameters = new Dictionary<string, string> { { "server", "local" } };
+                connection.Init();
+                Assert.Equal("Closest", connection.ExtractQuery("SELECT * FROM Closest()", connection.MTables).Table.TableName);
+                Assert.Equal("Areas9", connection.ExtractQuery("LOAD * FROM Areas9;", connection.MTables).Table.TableName);
+                Assert.Equal(new[] { "capabilities\n", "execute\nSELECT * FROM Closest()" }, local.Requests);
+            }
+        }
+
+        [Fact]
+        public void LocalServerErrorsAndTestConnection()
+        {
+            using (LocalServer local = new LocalServer(action => action == "testconnection" ? "GA\nOK" : "GA\n*Key refused\nmore"))
+            {
+                Assert.Equal("OK", Utils.testUrl("local"));
+                QvxPleaseSendReplyException refused = Assert.Throws<QvxPleaseSendReplyException>(() => Utils.executeRequest("local", "SELECT", "evaluate", false));
+                Assert.Equal(QvxResult.QVX_SYNTAX_ERROR, refused.Result);
+                Assert.Equal("*Key refused", refused.Message);
+
+                string port = ConfigurationManager.AppSettings["localServerPort"];
+                local.Answer = action => "GA\nHello";
+                Assert.StartsWith("Unknown host answering on port " + port + " ", Utils.testUrl("local"));
+                local.Answer = action => "HTTP/1.1 400 Bad Request\n";
+                QvxPleaseSendReplyException other = Assert.Throws<QvxPleaseSendReplyException>(() => Utils.capabilitiesRequest("local", false));
+                Assert.StartsWith("The program running on port " + port + " is not GeoAnalytics Plus.", other.Message);
+            }
+        }
+
+        [Fact]
+        public void HttpErrorsMapToQvxResults()
+        {
+            int status = 0;
+            using (TestServer server = new TestServer((action, body) => Tuple.Create(status, "Server says no")))
+            {
+                Dictionary<int, QvxResult> results = new Dictionary<int, QvxResult>
+                {
+                    { 470, QvxResult.QVX_SYNTAX_ERROR }, { 471, QvxResult.QVX_UNEXPECTED_EOF }, { 473, QvxResult.QVX_INVALID_FIELD },
+                    { 474, QvxResult.QVX_CONNECT_FAILED }, { 570, QvxResult.QVX_SYNTAX_ERROR }, { 500, QvxResult.QVX_OTHER }
+                };
+                foreach (KeyValuePair<int, QvxResult> result in results)
+                {
+                    status = result.Key;
+                    QvxPleaseSendReplyException error = Assert.Throws<QvxPleaseSendReplyException>(() => Utils.executeRequest(server.Url, "SELECT", "execute", false));
+                    Assert.Equal(result.Value, error.Result);
+                    Assert.Equal("Server says no", error.Message);
+                }
+                Assert.Equal("{\"errorCode\":\"InternalServerError\",\"errorMessage\":\"Server says no\"}", Utils.capabilitiesRequest(server.Url, false));
+
+                status = 474;
+                Assert.Equal("Connector and server is not of the same version. Please upgrade the connector program.", Utils.testUrl(server.Url));
+
+                status = 200;
+                QvxPleaseSendReplyException failed = Assert.Throws<QvxPleaseSendReplyException>(
+                    () => { server.Answer = (action, body) => Tuple.Create(200, "GA\nERROR\nNo such operation\n"); Utils.executeRequest(server.Url, "SELECT", "execute", false); });
+                Assert.Equal(QvxResult.QVX_EXCEPTION, failed.Result);
+                Assert.Equal("No such operation", failed.Message);
+            }
+        }
+
+        [Fact]
+        public void NoResponseFromTheServer()
+        {
+            TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    try
+                    {
+                        using (TcpClient client = silent.AcceptTcpClient()) client.GetStream().Read(new byte[4096], 0, 4096);
+                    }
+                    catch (Exception) { return; }
+                }
+            }) { IsBackground = true }.Start();
+            string url = "http://localhost:" + ((IPEndPoint)silent.LocalEndpoint).Port;
+
+            QvxPleaseSendReplyException error = Assert.Throws<QvxPleaseSendReplyException>(() => Utils.executeRequest(url, "SELECT", "execute", false));
+            Assert.Equal(QvxResult.QVX_NO_MORE_DATA, error.Result);
+            Assert.Equal("{\"errorCode\":\"404\",\"errorMessage\":\"Something went wrong when connecting to the server. No response.\"}", Utils.capabilitiesRequest(url, false));
+            silent.Stop();
+        }
+    }
+}

@@ -1,0 +1,71 @@
+using System;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace JalviTo.Tests
+{
+    /// <summary>
+    /// Job 1, the server prompt, and the refusal of job 3: no operations mean no access.
+    /// </summary>
+    public class ServerPromptTests
+    {
+        /// <summary>
+        /// Chooses Custom and types the address.
+        /// </summary>
+        internal static void TypeUrl(Form prompt, string url)
+        {
+            Ui.All<ComboBox>(prompt).Single().SelectedIndex = 2;
+            Ui.All<TextBox>(prompt).Single().Text = url;
+        }
+
+        [Fact]
+        public void OkIsEnabledOnlyByATestThatAnswersOk()
+        {
+            using (TestServer server = TestServer.Licensed("", ""))
+            {
+                string closed = "http://localhost:" + TestServer.FreePort();
+                string chosen = Ui.Run(() => new ServerUrlPrompt().showPrompt(), prompt =>
+                {
+                    TypeUrl(prompt, closed);
+                    Ui.Click(prompt, "Test Connection");
+                    Assert.Contains("Connection Failed.\r\nInvalid URL.", Ui.Labels(prompt));
+                    Assert.False(Ui.Enabled(prompt, "OK"));
+
+                    TypeUrl(prompt, server.Url);
+                    Ui.Click(prompt, "Test Connection");
+                    Assert.Contains("\nOK\n", Ui.Labels(prompt) + "\n");
+                    Ui.Click(prompt, "OK");
+                });
+                Assert.Equal(server.Url, chosen);
+                Assert.Equal("testConnection ?version=1.3 ", server.Requests.Single());
+            }
+            Assert.Null(Ui.Run(() => new ServerUrlPrompt().showPrompt(), prompt => Ui.Click(prompt, "Cancel")));
+        }
+
+        [Fact]
+        public void CapabilitiesWithoutOperationsShowNoAccess()
+        {
+            using (TestServer server = TestServer.Licensed("{\"version\":\"1.3\",\"operations\":[],\"dataSources\":[]}", ""))
+            {
+                QvLanvozaAnalyticsServer connector = new QvLanvozaAnalyticsServer();
+                string noAccess = null;
+                string script = Ui.Run(() => connector.CreateConnectionString() + "|" + connector.CreateSelectStatement(),
+                    prompt =>
+                    {
+                        TypeUrl(prompt, server.Url);
+                        Ui.Click(prompt, "Test Connection");
+                        Ui.Click(prompt, "OK");
+                    },
+                    error =>
+                    {
+                        noAccess = error.Text + " " + Ui.Labels(error);
+                        Ui.Click(error, "OK");
+                    });
+                Assert.Equal("Server=" + server.Url + ";Server2=" + server.Url + "|", script);
+                Assert.Contains("No access.", noAccess);
+                Assert.Contains("Either your key is invalid or it has expired.", noAccess);
+            }
+        }
+    }
+}
