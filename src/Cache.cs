@@ -82,9 +82,8 @@ namespace JalviTo
                 // Next(1, 4) yields 1, 2 or 3, so the default branch is never reached.
                 switch (ran.Next(1, 4))
                 {
-                    // The upper bound of Random.Next is exclusive, so this draws 'A' through 'Y'
-                    // and never 'Z'.
-                    case 1: arr[i] = (Char)ran.Next((int)'A', (int)'Z'); // A-Z
+                    // '[' directly follows 'Z', so this range covers 'A' through 'Z'.
+                    case 1: arr[i] = (Char)ran.Next((int)'A', (int)'['); // A-Z
                         break;
                     // '{' directly follows 'z', so this range covers 'a' through 'z'.
                     case 2: arr[i] = (Char)ran.Next((int)'a', (int)'{'); // a-z

@@ -321,7 +321,7 @@ namespace JalviTo
             try
             {
                 string homePath = Path.GetTempPath();
-                string filePath = homePath + "/GA/" + currentOperationSelected_ + ".tmp";
+                string filePath = homePath + "/GA/" + currentOperationSelected_.ToLower() + ".tmp";
 
                 var serializer = new JavaScriptSerializer();
 

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -40,7 +41,24 @@ namespace JalviTo.Tests
                 Assert.Equal(server.Url, chosen);
                 Assert.Equal("testConnection ?version=1.3 ", server.Requests.Single());
             }
-            Assert.Null(Ui.Run(() => new ServerUrlPrompt().showPrompt(), prompt => Ui.Click(prompt, "Cancel")));
+        }
+
+        [Fact]
+        public void ConnectionStringHoldsTheResolvedAndTheChosenServer()
+        {
+            string cloud = ConfigurationManager.AppSettings["cloudURL"];
+            using (new TestServer((action, body) => Tuple.Create(200, "OK"), cloud))
+            {
+                QvLanvozaAnalyticsServer connector = new QvLanvozaAnalyticsServer();
+                string chosen = Ui.Run(() => connector.CreateConnectionString(), prompt =>
+                {
+                    Ui.All<ComboBox>(prompt).Single().SelectedIndex = 1;
+                    Ui.Click(prompt, "Test Connection");
+                    Ui.Click(prompt, "OK");
+                });
+                Assert.Equal("Server=" + cloud + ";Server2=Cloud", chosen);
+                Assert.Null(Ui.Run(() => connector.CreateConnectionString(), prompt => Ui.Click(prompt, "Cancel")));
+            }
         }
 
         [Fact]

@@ -19,10 +19,10 @@ namespace JalviTo.Tests
         public readonly List<string> Requests = new List<string>();
         public readonly string Url;
 
-        public TestServer(Func<string, string, Tuple<int, string>> answer)
+        public TestServer(Func<string, string, Tuple<int, string>> answer, string url = null)
         {
             Answer = answer;
-            Url = "http://localhost:" + FreePort();
+            Url = url ?? "http://localhost:" + FreePort();
             listener_.Prefixes.Add(Url + "/");
             listener_.Start();
             new Thread(serve) { IsBackground = true }.Start();

@@ -31,8 +31,13 @@ namespace JalviTo.Tests
                     Form top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible);
                     if (top == null || top == current || next >= steps.Length) return;
                     current = top;
-                    try { steps[next++](top); }
-                    catch (Exception stepError) { error = error ?? stepError; top.Close(); }
+                    Action<Form> step = steps[next++];
+                    // Outside the tick, so that the timer goes on while a step's click opens a dialog.
+                    top.BeginInvoke((Action)(() =>
+                    {
+                        try { step(top); }
+                        catch (Exception stepError) { error = error ?? stepError; top.Close(); }
+                    }));
                 };
                 timer.Start();
                 try { result = program(); }
