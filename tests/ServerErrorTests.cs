@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using QlikView.Qvx.QvxLibrary;
 using Xunit;
@@ -82,6 +84,20 @@ namespace JalviTo.Tests
             }
         }
 
+        /// <summary>
+        /// Reads a whole HTTP request: its head and as many bytes as its Content-Length gives.
+        /// </summary>
+        private static void readRequest(NetworkStream stream)
+        {
+            string request = "";
+            byte[] buffer = new byte[4096];
+            int end, read;
+            while ((end = request.IndexOf("\r\n\r\n")) < 0 && (read = stream.Read(buffer, 0, buffer.Length)) > 0) request += Encoding.ASCII.GetString(buffer, 0, read);
+            Match length = Regex.Match(request, "Content-Length: *(\\d+)", RegexOptions.IgnoreCase);
+            int missing = end + 4 + (length.Success ? int.Parse(length.Groups[1].Value) : 0) - request.Length;
+            while (missing > 0 && (read = stream.Read(buffer, 0, buffer.Length)) > 0) missing -= read;
+        }
+
         [Fact]
         public void NoResponseFromTheServer()
         {
@@ -93,7 +109,7 @@ namespace JalviTo.Tests
                 {
                     try
                     {
-                        using (TcpClient client = silent.AcceptTcpClient()) client.GetStream().Read(new byte[4096], 0, 4096);
+                        using (TcpClient client = silent.AcceptTcpClient()) readRequest(client.GetStream());
                     }
                     catch (Exception) { return; }
                 }
