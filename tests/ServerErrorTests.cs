@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -50,6 +52,30 @@ namespace JalviTo.Tests
                 local.Answer = action => "HTTP/1.1 400 Bad Request\n";
                 QvxPleaseSendReplyException other = Assert.Throws<QvxPleaseSendReplyException>(() => Utils.capabilitiesRequest("local", false));
                 Assert.StartsWith("The program running on port " + port + " is not GeoAnalytics Plus.", other.Message);
+            }
+        }
+
+        [Fact]
+        public void NothingOnTheLocalPortStartsTheLocalServerWithJava()
+        {
+            // A program of the test's own stands in for java.exe and writes down its arguments.
+            string folder = Path.Combine(Path.GetTempPath(), "jalvito-path-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string java = Path.Combine(folder, "java.exe"), record = Path.Combine(folder, "arguments");
+            File.WriteAllText(java, "#!/bin/sh\necho \"$@\" > " + record + "\n");
+            Process.Start("chmod", "+x " + java).WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", folder + ":" + path);
+            try
+            {
+                Assert.StartsWith("GeoAnalytics Plus could not be started.", Utils.testUrl("local"));
+                string port = ConfigurationManager.AppSettings["localServerPort"];
+                Assert.Matches("-cp /\\*;/driver/\\* com\\.lanvoza\\.geoanalytics\\.StartLocal " + port + " [^ ,]+,\\d+$", File.ReadAllText(record).Trim());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                Directory.Delete(folder, true);
             }
         }
 
