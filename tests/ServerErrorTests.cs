@@ -102,9 +102,8 @@ namespace JalviTo.Tests
                 status = 474;
                 Assert.Equal("Connector and server is not of the same version. Please upgrade the connector program.", Utils.testUrl(server.Url));
 
-                status = 200;
-                QvxPleaseSendReplyException failed = Assert.Throws<QvxPleaseSendReplyException>(
-                    () => { server.Answer = (action, body) => Tuple.Create(200, "GA\nERROR\nNo such operation\n"); Utils.executeRequest(server.Url, "SELECT", "execute", false); });
+                server.Answer = (action, body) => Tuple.Create(200, "GA\nERROR\nNo such operation\n");
+                QvxPleaseSendReplyException failed = Assert.Throws<QvxPleaseSendReplyException>(() => Utils.executeRequest(server.Url, "SELECT", "execute", false));
                 Assert.Equal(QvxResult.QVX_EXCEPTION, failed.Result);
                 Assert.Equal("No such operation", failed.Message);
             }
