@@ -238,7 +238,7 @@ namespace JalviTo {
                     return "Connector and server is not of the same version. Please upgrade the connector program.";
                 }
                 return "Connection Failed.\r\n" + exceptionResponse.StatusDescription;
-            } catch (NotSupportedException) {
+            } catch (Exception e) when (e is NotSupportedException || e is InvalidCastException) {
                 return "Not a valid url address. Make sure that it start with http:// or https://.";
             }
         }

@@ -33,6 +33,11 @@ namespace JalviTo.Tests
                     Assert.Contains("Connection Failed.\r\nInvalid URL.", Ui.Labels(prompt));
                     Assert.False(Ui.Enabled(prompt, "OK"));
 
+                    TypeUrl(prompt, "");
+                    Ui.Click(prompt, "Test Connection");
+                    Assert.Contains("Not a valid url address. Make sure that it start with http:// or https://.", Ui.Labels(prompt));
+                    Assert.False(Ui.Enabled(prompt, "OK"));
+
                     TypeUrl(prompt, server.Url);
                     Ui.Click(prompt, "Test Connection");
                     Assert.Contains("\nOK\n", Ui.Labels(prompt) + "\n");
