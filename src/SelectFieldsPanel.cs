@@ -76,7 +76,8 @@ namespace JalviTo
                 FlowDirection = FlowDirection.TopDown,
                 Margin = new Padding(0, 0, 0, 0),
                 Padding = new Padding(0, 0, 0, 0),
-                AutoSize = true
+                AutoSize = true,
+                WrapContents = false
             };
             tablesColumn.Controls.Add(tablesLabel);
             tablesColumn.Controls.Add(tables_);
