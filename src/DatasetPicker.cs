@@ -238,6 +238,7 @@ namespace JalviTo
             foreach (var control in itemsToRemove)
             {
                 this.Controls.Remove(control);
+                control.Dispose();
             }
         }
 

@@ -71,6 +71,7 @@ namespace JalviTo
             // host application.
             dialog.Shown += new EventHandler(dialogShown);
             dialog.ShowDialog();
+            dialog.Dispose();
         }
 
         /// <summary>
@@ -148,6 +149,7 @@ namespace JalviTo
             dialog.AcceptButton = confirmButton;       // OK on Enter button
             dialog.Shown += new EventHandler(dialogShown);
             dialog.ShowDialog();
+            dialog.Dispose();
         }
 
         /// <summary>

@@ -199,6 +199,10 @@ namespace JalviTo
         /// </summary>
         private void reset()
         {
+            foreach (Control control in parametersTable_.Controls.Cast<Control>().ToList())
+            {
+                control.Dispose();
+            }
             parametersTable_.Controls.Clear();
             parametersTable_.Refresh();
 
@@ -207,6 +211,7 @@ namespace JalviTo
             foreach (var control in Controls.Find("datasetLabel", true))
             {
                 Controls.Remove(control);
+                control.Dispose();
             }
 
             // Removing from Controls while enumerating it can skip entries, so the pass repeats
@@ -216,6 +221,7 @@ namespace JalviTo
                 foreach (var control in Controls.OfType<DatasetPicker>())
                 {
                     Controls.Remove(control);
+                    control.Dispose();
                 };
             }
 

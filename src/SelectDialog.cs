@@ -398,6 +398,8 @@ namespace JalviTo {
             // The loading form returns OK only from the completion handler; closing it any other
             // way cancels and shows the dialog again.
             if(loading_.ShowDialog() == System.Windows.Forms.DialogResult.OK) {
+                loading_.Dispose();
+                loadingLabel_.Font.Dispose();
                 return true;
             }
             else {
@@ -408,10 +410,15 @@ namespace JalviTo {
         }
 
         /// <summary>
-        /// Runs when the worker finishes, whether or not it stopped with an error.
+        /// Runs when the worker finishes. A worker whose loading window was closed leaves the
+        /// window alone; an error is shown and the dialog comes back, as after a cancelled save.
         /// </summary>
         void Bw_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e) {
-            loading_.DialogResult = System.Windows.Forms.DialogResult.OK;
+            if (((System.ComponentModel.BackgroundWorker)sender).CancellationPending) return;
+            if (e.Error != null) {
+                ErrorDialog.showErrorDialog("GeoAnalytics Connector Error", e.Error);
+            }
+            loading_.DialogResult = e.Error == null ? System.Windows.Forms.DialogResult.OK : System.Windows.Forms.DialogResult.Abort;
             loading_.Close();
 
         }
@@ -420,7 +427,9 @@ namespace JalviTo {
 
             System.ComponentModel.BackgroundWorker worker = sender as System.ComponentModel.BackgroundWorker;
 
-            Dictionary<string, string> selectStatement = fieldsPanel_.getSelectStatement();
+            // The field panel and the loading label belong to the UI thread, so they are used
+            // through Invoke.
+            Dictionary<string, string> selectStatement = (Dictionary<string, string>)Invoke(new Func<Dictionary<string, string>>(fieldsPanel_.getSelectStatement));
 
             string path = (string)e.Argument;
 
@@ -430,8 +439,13 @@ namespace JalviTo {
 
             bool isFirst = true;
             int i = 0;
-            loadingLabel_.Text = "Saving data, please wait...\r\n Query sent. Awaiting response.";
+            Invoke(new Action(() => loadingLabel_.Text = "Saving data, please wait...\r\n Query sent. Awaiting response."));
             foreach (KeyValuePair<string, string> query in selectStatement) {
+                // Closing the loading window cancels the tables not yet written.
+                if (worker.CancellationPending) {
+                    e.Cancel = true;
+                    return;
+                }
                 i++;
 
                 string pathToSave = "";
@@ -447,7 +461,7 @@ namespace JalviTo {
 
                 // Each table is written by its own standalone server run over a named pipe.
                 runQuery(connectString, pathToSave, query.Value);
-                loadingLabel_.Text = "Saving data, please wait...\r\n Table " + i + "/" + selectStatement.Count;
+                Invoke(new Action(() => loadingLabel_.Text = "Saving data, please wait...\r\n Table " + i + "/" + selectStatement.Count));
             }
         }
 

@@ -312,14 +312,15 @@ namespace JalviTo
         }
 
         /// <summary>
-        /// User has clicked a cell in the type column of the data grid. Any pending edit is committed so that nothing is "lost".
+        /// User has clicked a cell in the include or the type column of the data grid. Any pending edit is committed so that nothing is "lost".
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
         void cellClicked(object sender, DataGridViewCellMouseEventArgs e)
         {
-            // Column 3 is Type; row -1 is the header row, which is skipped.
-            if (e.ColumnIndex == 3 && e.RowIndex != -1)
+            // Column 0 is the include box, whose click is committed at once so the preview follows
+            // it, and column 3 is Type; row -1 is the header row, which is skipped.
+            if ((e.ColumnIndex == 0 || e.ColumnIndex == 3) && e.RowIndex != -1)
             {
                 fields_.EndEdit();
 

@@ -84,8 +84,8 @@ namespace JalviTo
             //Create the inline datasource load scripts
             for (int i = 0; i < cacheStrings.Count; i++)
             {   
-                //Table names start at 1 since the first is already stored
-                string tableName = selectionInfo.Keys.ToList()[i + 1];
+                //Table names skip the first, which is already stored, and those that got no load script
+                string tableName = selectionInfo.Keys.Skip(1).Where(key => selectionInfo[key].Any(field => field.checkbox == true)).ElementAt(i);
                 returnValue.Add(tableName, cacheStrings[i]);
             }
 

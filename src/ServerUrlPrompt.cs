@@ -138,6 +138,7 @@ namespace JalviTo
             {
                 serverUrlTextBox.Visible = selectConnections.SelectedIndex == 2;
                 confirmButton_.Enabled = false;
+                prompt_.AcceptButton = testButton_;
             });
 
             // Only the selector is disabled; its default selection still decides what Test
@@ -197,6 +198,7 @@ namespace JalviTo
                 else
                 {
                     confirmButton_.Enabled = false;
+                    prompt_.AcceptButton = testButton_;
                 }
                 errorLabel_.Text = result;
             });
@@ -256,7 +258,10 @@ namespace JalviTo
             prompt_.Shown += new EventHandler(promptShown);
             // Returns a selector token ("local", "Auto", "Cloud") or the typed URL. With server
             // selection disabled it always returns Utils.SERVER_URL. Any close other than OK,
-            // including Cancel, ESC or the close box, returns null.
+            // including Cancel, ESC or the close box, returns null. The form, the tooltip and the
+            // small font are released once the answer is read.
+            prompt_.Disposed += (sender, e) => { connectorVersionToolTip.Dispose(); connectorVersionLabel.Font.Dispose(); };
+            using (prompt_)
             if (prompt_.ShowDialog() == DialogResult.OK)
             {
                 if (Utils.DISABLE_SERVER_SELECTION)
@@ -299,6 +304,7 @@ namespace JalviTo
             // Editing the URL invalidates the last test result.
             errorLabel_.Text = "";
             confirmButton_.Enabled = false;
+            prompt_.AcceptButton = testButton_;
         }
 
         /// <summary>

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
 using QlikView.Qvx.QvxLibrary;
 using Xunit;
 
@@ -78,6 +80,57 @@ namespace JalviTo.Tests
                 QvxFileReader second = new QvxFileReader(File.ReadAllBytes(secondPath));
                 Assert.Equal("Areas8", second.TableName);
                 Assert.Equal(new object[] { "x\ty", 7L }, second.Rows.Single());
+                File.Delete(path);
+                File.Delete(secondPath);
+            }
+        }
+
+        [Fact]
+        public void TheDialogsSaveShowsAFailureAndStaysOpenUntilASaveSucceeds()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "jalvito-dialog-" + Guid.NewGuid().ToString("N") + ".qvx");
+            using (TestServer server = TestServer.Licensed("", TwoTables("Areas9")))
+            {
+                // As the standalone tool runs it: Select None makes the first save fail, Select All
+                // the second succeed.
+                Capabilities capabilities = new JavaScriptSerializer().Deserialize<Capabilities>(SelectDialogTests.CAPABILITIES);
+                string error = null;
+                int saves = 0;
+                Action<Form> step = form =>
+                {
+                    if (form.Text == "GeoAnalytics Connector Error")
+                    {
+                        error = Ui.Labels(form);
+                        Ui.Click(form, "OK");
+                    }
+                    else if (form.Text == "GeoAnalytics Connector" && saves++ == 0)
+                    {
+                        SelectDialogTests.field(form, "Count*").Text = "2";
+                        SelectDialogTests.field(form, "Fields*").Text = "id, x";
+                        Ui.Click(form, "Next");
+                        Ui.Click(form, "Select None");
+                        Ui.Click(form, "Save");
+                    }
+                    else if (form.Text == "GeoAnalytics Connector")
+                    {
+                        // Back after the failed save, which wrote nothing.
+                        Assert.False(File.Exists(path));
+                        Ui.Click(form, "Select All");
+                        Ui.Click(form, "Save");
+                    }
+                    else if (form.Text == "Save As")
+                    {
+                        Ui.All<ComboBox>(form).Single(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+                        Ui.Click(form, "Save");
+                    }
+                };
+                Ui.Run(() => { Application.Run(new SelectDialog(server.Url, capabilities, true)); return 0; }, Enumerable.Repeat(step, 8).ToArray());
+
+                Assert.StartsWith("GeoAnalytics Connector Error\n", error);
+                Assert.Equal(2, saves);
+                Assert.Equal("Closest", new QvxFileReader(File.ReadAllBytes(path)).TableName);
+                string secondPath = path.Insert(path.Length - 4, "-Areas9");
+                Assert.Equal("Areas9", new QvxFileReader(File.ReadAllBytes(secondPath)).TableName);
                 File.Delete(path);
                 File.Delete(secondPath);
             }

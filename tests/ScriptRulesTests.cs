@@ -67,6 +67,13 @@ namespace JalviTo.Tests
             Assert.Equal("SELECT id,name as place " + from, standalone["Closest"]);
             Assert.Equal("[Areas]:\r\nSQL LOAD * FROM Areas;", standalone["Areas"]);
             Assert.Null(statement().createStandAloneSelectStatement(selection(false), "", "APPEND"));
+            // A side table with no field included gets no load script, and the later ones keep theirs.
+            Dictionary<string, List<TableField>> skipped = selection(true);
+            skipped["Areas"].ForEach(areaField => areaField.checkbox = false);
+            skipped.Add("Roads", new List<TableField> { field("road", true) });
+            Dictionary<string, string> afterSkipped = statement().createStandAloneSelectStatement(skipped, "", "APPEND");
+            Assert.Equal(new[] { "Closest", "Roads" }, afterSkipped.Keys);
+            Assert.Equal("[Roads]:\r\nSQL LOAD * FROM Roads;", afterSkipped["Roads"]);
 
             Assert.Equal("SELECT *\r\nFROM Closest(points='Shops',name='O&#39;Hare')\r\nDATASOURCE Shops inline tableFields='id,x' {id\tx}\r\nSELECT * FROM Shops\r\n",
                 statement().createEvalStatement());

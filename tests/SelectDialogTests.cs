@@ -23,7 +23,7 @@ namespace JalviTo.Tests
         /// <summary>
         /// The input beside a label, in the same row of its table.
         /// </summary>
-        private static Control field(Control root, string label)
+        internal static Control field(Control root, string label)
         {
             Label found = Ui.All<Label>(root).First(l => l.Text == label && l.Visible);
             TableLayoutPanel table = (TableLayoutPanel)found.Parent;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -23,6 +24,13 @@ namespace JalviTo.Tests
             Exception error = null;
             Thread thread = new Thread(() =>
             {
+                // Mono's WindowsFormsSynchronizationContext posts (a BackgroundWorker's completion)
+                // through one control, made on the first thread that made any control. The program
+                // has one UI thread and each run here has its own, so the run's thread takes over.
+                FieldInfo invoker = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
+                Control poster = new Control();
+                poster.CreateControl();
+                invoker?.SetValue(null, poster);
                 int next = 0;
                 Form current = null;
                 System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
