@@ -3,6 +3,7 @@ using System.IO;
 using QlikView.Qvx.QvxLibrary;
 using System.Linq;
 using System;
+using System.Text.RegularExpressions;
 
 namespace JalviTo
 {
@@ -78,11 +79,12 @@ namespace JalviTo
 
         private string escapeScript(string str)
         {
-            // Quotes are escaped after the other replacements so that the added backslashes are
+            // The wire escapes are read in one pass, so an escaped backslash followed by f or r
+            // stays a backslash; quotes are escaped after that so that the added backslashes are
             // not rewritten.
-            string escapedStr = str
-                .Replace(FIELD_SEPARATOR_ESCAPE, SCRIPT_FIELD_SEPARATOR_ESCAPE)
-                .Replace(RECORD_SEPARATOR_ESCAPE, SCRIPT_RECORD_SEPARATOR_ESCAPE)
+            string escapedStr = Regex.Replace(str, @"\\[\\fr]", match =>
+                    match.Value == FIELD_SEPARATOR_ESCAPE ? SCRIPT_FIELD_SEPARATOR_ESCAPE :
+                    match.Value == RECORD_SEPARATOR_ESCAPE ? SCRIPT_RECORD_SEPARATOR_ESCAPE : BACKSLASH_ESCAPE)
                 .Replace(DOUBLE_QUOTATION_MARK, SCRIPT_DOUBLE_QUOTATION_MARK_ESCAPE);
 
             return escapedStr;
@@ -90,12 +92,11 @@ namespace JalviTo
 
         private string escape(string str)
         {
-            // Backslashes are unescaped last; doing it first would turn an escaped backslash
-            // followed by f into a tab.
-            string escapedStr = str
-                .Replace(FIELD_SEPARATOR_ESCAPE, FIELD_SEPARATOR.ToString())
-                .Replace(RECORD_SEPARATOR_ESCAPE, RECORD_SEPARATOR.ToString())
-                .Replace(BACKSLASH_ESCAPE, BACKSLASH.ToString());
+            // The escapes are read in one pass, so an escaped backslash followed by f or r stays a
+            // backslash and that letter instead of becoming a tab or a newline.
+            string escapedStr = Regex.Replace(str, @"\\[\\fr]", match =>
+                match.Value == FIELD_SEPARATOR_ESCAPE ? FIELD_SEPARATOR.ToString() :
+                match.Value == RECORD_SEPARATOR_ESCAPE ? RECORD_SEPARATOR.ToString() : BACKSLASH.ToString());
 
             return escapedStr;
         }
@@ -110,9 +111,9 @@ namespace JalviTo
             QvxLog.Log(QvxLogFacility.Application, QvxLogSeverity.Notice, "Header: " + headerString);
 
             // Fields are version, table count, script and script mode. The script stays raw here
-            // and is unescaped only on request; a line with fewer than four fields fails as a
-            // missing header value.
-            string[] headerValues = checkReadLine().Split(FIELD_SEPARATOR);
+            // and is unescaped only on request; a missing line or one with fewer than four fields
+            // fails as a missing header value.
+            string[] headerValues = (checkReadLine() ?? "").Split(FIELD_SEPARATOR);
             try
             {
                 this.version = escape(headerValues[0]);
@@ -298,12 +299,11 @@ namespace JalviTo
                     // We don't have tags the first time this is called, but they are in the later requests.
                     if (tableDef.columnTags.Count > 0)
                     {
-                        last = tableDef.columnTags.Last();
                         tableData += "], \"tags\":[";
-                        foreach (string tag in tableDef.columnTags)
+                        for (int t = 0; t < tableDef.columnTags.Count; t++)
                         {
-                            tableData += "\"" + tag + "\"";
-                            if (!tag.Equals(last))
+                            tableData += "\"" + tableDef.columnTags[t] + "\"";
+                            if (t < tableDef.columnTags.Count - 1)
                             {
                                 tableData += ",";
                             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using QlikView.Qvx.QvxLibrary;
 using System.Linq;
 
@@ -41,12 +42,9 @@ namespace JalviTo
                         double value = 0;
 
                         //Date or numbers needs to  be formated as US style with "." representing decimal
-                        if (rowData.Contains("."))
-                            rowData = rowData.Replace(".", ",");
-                        
                         // A failed parse leaves value at 0, so unparseable or empty numeric text
                         // loads as 0 instead of failing the load.
-                        Double.TryParse(rowData, out value);
+                        Double.TryParse(rowData, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
                         row[field] = value; // this sets the fields in the proper order even if GeoAnalytics decided to order its columns different than colNames
                     }
                     else

@@ -31,18 +31,6 @@ namespace JalviTo
 
                 QvxLog.SetLogLevels(logLogic: false, logTransport: true);
 
-                Capabilities capabilities = null;
-
-                try {
-                    string response = Utils.capabilitiesRequest(System.Configuration.ConfigurationManager.AppSettings["serverUrl"], false);
-
-                    JavaScriptSerializer serializer = new JavaScriptSerializer();
-                    capabilities = serializer.Deserialize<Capabilities>(response);
-                }
-                catch (Exception e) {
-                    throw new QvxPleaseSendReplyException(QvxResult.QVX_CONNECT_FAILED, "Failed to deserialize capabilities. Message: " + e.Message);
-                }
-
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
 
@@ -52,6 +40,19 @@ namespace JalviTo
                 if (serverUrl == null || serverUrl.Equals("")) {
                     Application.Exit();
                 } else {
+                    // Capabilities come from the server chosen in the prompt, as in server mode.
+                    Capabilities capabilities = null;
+
+                    try {
+                        string response = Utils.capabilitiesRequest(serverUrl, false);
+
+                        JavaScriptSerializer serializer = new JavaScriptSerializer();
+                        capabilities = serializer.Deserialize<Capabilities>(response);
+                    }
+                    catch (Exception e) {
+                        throw new QvxPleaseSendReplyException(QvxResult.QVX_CONNECT_FAILED, "Failed to deserialize capabilities. Message: " + e.Message);
+                    }
+
                     Application.Run(new SelectDialog(serverUrl, capabilities, true));
                 }
             }

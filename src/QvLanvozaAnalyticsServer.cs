@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using QlikView.Qvx.QvxLibrary;
 using System.Web.Script.Serialization;
 using System.Diagnostics;
+using System.Web;
 
 namespace JalviTo
 {
@@ -213,7 +214,7 @@ namespace JalviTo
             catch (QvxPleaseSendReplyException e) {
                 QvxLog.Log(QvxLogFacility.Application, QvxLogSeverity.Error, "Error " + e.Message);
                 Info info = new Info {
-                    qMessage = "{\"errorCode\":\"Unable to parse request\",\"errorMessage\":\"" + e.Message + "\" }"
+                    qMessage = "{\"errorCode\":\"Unable to parse request\",\"errorMessage\":\"" + HttpUtility.JavaScriptStringEncode(e.Message) + "\" }"
                 };
                 return ToJson(info);
 
@@ -221,7 +222,7 @@ namespace JalviTo
             catch (Exception e) {
                 QvxLog.Log(QvxLogFacility.Application, QvxLogSeverity.Error, "Error " + e.Message);
                 Info info = new Info {
-                    qMessage = "{\"errorCode\":\"Unexpected error\",\"errorMessage\":\"" + e.Message + "\" }"
+                    qMessage = "{\"errorCode\":\"Unexpected error\",\"errorMessage\":\"" + HttpUtility.JavaScriptStringEncode(e.Message) + "\" }"
                 };
                 return ToJson(info);
             }

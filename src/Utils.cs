@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Web;
 using System.Windows.Forms;
 using QlikView.Qvx.QvxLibrary;
 using System.Linq;
@@ -92,9 +93,8 @@ namespace JalviTo {
                 using (StreamReader reader = new StreamReader(stream)) {
                     string errorMessage = reader.ReadToEnd();
                     QvxLog.Log(QvxLogFacility.Application, QvxLogSeverity.Fatal, "Error " + exceptionResponse.StatusCode + " from server: " + errorMessage);
-                    // The server text is inserted into the JSON without escaping, so a quote or
-                    // backslash in it yields invalid JSON.
-                    return string.Format("{{\"errorCode\":\"{0}\",\"errorMessage\":\"{1}\"}}", exceptionResponse.StatusCode, errorMessage);
+                    // The server text is escaped, so a quote, backslash or line break keeps the JSON valid.
+                    return string.Format("{{\"errorCode\":\"{0}\",\"errorMessage\":\"{1}\"}}", exceptionResponse.StatusCode, HttpUtility.JavaScriptStringEncode(errorMessage));
                 }
 
             }
@@ -109,11 +109,12 @@ namespace JalviTo {
 
             if (url == LOCAL_SERVER_URL) {
 
-                StreamReader reader = makeLocalRequest(operation, postData);
-                return new CsvStreamReader(reader);
+                using (StreamReader reader = makeLocalRequest(operation, postData)) {
+                    return new CsvStreamReader(reader);
+                }
             }
-            HttpWebRequest httpWebRequest = makePostRequest(url, operation, postData, useDefaultUrl);
             try {
+                HttpWebRequest httpWebRequest = makePostRequest(url, operation, postData, useDefaultUrl);
                 return getCsvStreamReaderResponse(httpWebRequest);
 
             } catch (WebException ex) {
@@ -202,7 +203,7 @@ namespace JalviTo {
                 httpWebRequest.Timeout = 7200000; /// 2 h
             }
             // Writing the body here opens the connection, so connection failures surface from this
-            // call and not inside the try block of executeRequest.
+            // call, inside the try block of executeRequest.
             using (Stream stream = httpWebRequest.GetRequestStream()) {
                 stream.Write(data, 0, data.Length);
                 stream.Flush();
@@ -301,6 +302,7 @@ namespace JalviTo {
                 QvxLog.Log(QvxLogFacility.Application, QvxLogSeverity.Debug, "handShake:" + hello);
 
                 if (!"GA".Equals(hello)) {
+                    readerStream.Close();
                     throw new QvxPleaseSendReplyException(QvxResult.QVX_SYNTAX_ERROR, "The program running on port " + LOCAL_SERVER_PORT + " is not GeoAnalytics Plus. Please reinstall GeoAnalytic Plus and change port");
                 }
                 // Peeks at the reply, which may already be buffered with the handshake line.
@@ -310,6 +312,7 @@ namespace JalviTo {
                 // other first character is left unread so the caller gets the whole result.
                 if (peek == 42) { // == * 
                     var data = readerStream.ReadLine();
+                    readerStream.Close();
                     throw new QvxPleaseSendReplyException(QvxResult.QVX_SYNTAX_ERROR, data);
                 }
                 return readerStream;
@@ -321,14 +324,17 @@ namespace JalviTo {
 
         private static string getCapabilitesLocalServer() {
 
-            StreamReader reader = makeLocalRequest("capabilities", "");
-            return reader.ReadToEnd();
+            using (StreamReader reader = makeLocalRequest("capabilities", "")) {
+                return reader.ReadToEnd();
+            }
         }
 
         private static string checkLocalServer() {
             try {
-                StreamReader reader = makeLocalRequest("testconnection", "");
-                var capabilitiesJSON = reader.ReadToEnd();
+                string capabilitiesJSON;
+                using (StreamReader reader = makeLocalRequest("testconnection", "")) {
+                    capabilitiesJSON = reader.ReadToEnd();
+                }
                 QvxLog.Log(QvxLogFacility.Application, QvxLogSeverity.Debug, "Result:" + capabilitiesJSON);
                 // The test succeeds only when the whole reply is exactly "OK"; any other text is
                 // replaced by the port conflict message.
@@ -348,20 +354,19 @@ namespace JalviTo {
             TcpClient client;
             try {
                 client = new TcpClient("localhost", Int32.Parse(LOCAL_SERVER_PORT));
-                if (testConnection) {
-                    client.ReceiveTimeout = 30 * 1000;
-                } else {
-                    client.ReceiveTimeout = getGaPlusTimeout();
-                }
 
             } catch (SocketException ex) {
                 QvxLog.Log(QvxLogFacility.Application, QvxLogSeverity.Fatal, "Could not reach local server " + ex.Message + ". Try to start it");
                 // If the first connect fails, the server is launched and connected to once more
                 // after a fixed wait. A second SocketException is not caught here and reaches the
-                // caller. The receive timeout is not set on this retried client, so it keeps the
-                // TcpClient default.
+                // caller.
                 tryToStartLocalServer();
                 client = new TcpClient("localhost", Int32.Parse(LOCAL_SERVER_PORT));
+            }
+            if (testConnection) {
+                client.ReceiveTimeout = 30 * 1000;
+            } else {
+                client.ReceiveTimeout = getGaPlusTimeout();
             }
             return client;
         }
@@ -402,9 +407,10 @@ namespace JalviTo {
             startInfo.ErrorDialog = true;
             startInfo.WindowStyle = ProcessWindowStyle.Hidden;
             
-            Process process = new Process();
-            process.StartInfo = startInfo;
-            process.Start();
+            using (Process process = new Process()) {
+                process.StartInfo = startInfo;
+                process.Start();
+            }
             // Fixed 3 s pause so the Java process can open its port before the single reconnect. A
             // slower start makes that reconnect fail.
             Thread.Sleep(3000);

@@ -9,7 +9,8 @@ using Xunit;
 namespace JalviTo.Tests
 {
     /// <summary>
-    /// The rules that the script rests on: SelectStatement and CsvStreamReader.
+    /// The rules that the script rests on: SelectStatement, and the readers CsvStreamReader and
+    /// JSONTable.
     /// </summary>
     public class ScriptRulesTests
     {
@@ -109,6 +110,11 @@ namespace JalviTo.Tests
 
             QvxTable table = reader.getTables().Single();
             Assert.Equal(new[] { "a\tb\\c", "line\nbreak" }, table.GetRows().Select(row => row[table.Fields[1]]));
+
+            JSONTable json = new JSONTable { tableName = "J", columnNames = new List<string> { "d" }, columnTypes = new List<string> { "NUMBER" },
+                tableData = new List<List<string>> { new List<string> { "1.5" } } };
+            QvxTable numbers = json.getQvxTable();
+            Assert.Equal(1.5, numbers.GetRows().Single()[numbers.Fields[0]]);
 
             Assert.Empty(read("GA\n1.3\t0\t\tAPPEND\n").getTables());
             QvxPleaseSendReplyException missing = Assert.Throws<QvxPleaseSendReplyException>(() => read("GA\n1.3\t1\n"));
