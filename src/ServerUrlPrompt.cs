@@ -138,7 +138,6 @@ namespace JalviTo
             {
                 serverUrlTextBox.Visible = selectConnections.SelectedIndex == 2;
                 confirmButton_.Enabled = false;
-                prompt_.AcceptButton = testButton_;
             });
 
             // Only the selector is disabled; its default selection still decides what Test
@@ -157,6 +156,9 @@ namespace JalviTo
             };
             confirmButton_.Enabled = false;
             confirmButton_.Click += new EventHandler((sender, e) => { prompt_.Close(); });
+            // Enter confirms while OK is enabled, after a successful test, and runs the test
+            // otherwise.
+            confirmButton_.EnabledChanged += new EventHandler((sender, e) => { prompt_.AcceptButton = confirmButton_.Enabled ? confirmButton_ : testButton_; });
 
             testButton_ = new Button()
             {
@@ -192,13 +194,10 @@ namespace JalviTo
                 if (result.Equals("OK"))
                 {
                     confirmButton_.Enabled = true;
-                    // After a successful test, Enter confirms instead of testing again.
-                    prompt_.AcceptButton = confirmButton_;
                 }
                 else
                 {
                     confirmButton_.Enabled = false;
-                    prompt_.AcceptButton = testButton_;
                 }
                 errorLabel_.Text = result;
             });
@@ -304,7 +303,6 @@ namespace JalviTo
             // Editing the URL invalidates the last test result.
             errorLabel_.Text = "";
             confirmButton_.Enabled = false;
-            prompt_.AcceptButton = testButton_;
         }
 
         /// <summary>
