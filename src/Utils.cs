@@ -71,8 +71,7 @@ namespace JalviTo {
             QvxLog.Log(QvxLogFacility.Application, QvxLogSeverity.Debug, "Resolved CapURL:" + url);
 
             if (url == LOCAL_SERVER_URL) {
-                var capabilitiesLocalServer = getCapabilitesLocalServer();
-                return capabilitiesLocalServer;
+                return getCapabilitesLocalServer();
 
             }
             string getUrl = url + SERVER_PATH + "capabilities?key=" + LICENSE_KEY + "&version=" + PROTOCOL_VERSION;
@@ -249,7 +248,7 @@ namespace JalviTo {
         /// </summary>
         public static string getParam(string param, Dictionary<string, string> MParameters) {
             string val;
-            var foundVal = MParameters.TryGetValue(param, out val);
+            MParameters.TryGetValue(param, out val);
             return val;
         }
 
@@ -434,10 +433,9 @@ namespace JalviTo {
         /// and has no non-empty default.
         /// </summary>
         public static string checkIfAsterisk(Parameter param) {
-            var isk1 = param.optional != null && param.optional.Equals("true");
-            var isk2 = param.@default != null && param.@default.Length > 0;
-            bool isk = isk1 || isk2;
-            return isk ? "" : "*";
+            var isOptional = param.optional != null && param.optional.Equals("true");
+            var hasDefault = param.@default != null && param.@default.Length > 0;
+            return isOptional || hasDefault ? "" : "*";
 
         }
 
@@ -445,11 +443,11 @@ namespace JalviTo {
 
             var paramNames = ConfigurationManager.AppSettings.AllKeys;
             // These keys are left out of the listing so the license key and timeout are not shown.
-            string [] includeParams = {"licenseKey", "geoAnalyticPlusTimeout"};
+            string [] excludedParams = {"licenseKey", "geoAnalyticPlusTimeout"};
             var config = "";
             for (int i = 0; i < paramNames.Length; i++) {
                 var paramName = paramNames[i];
-                if (Array.IndexOf(includeParams, paramName) != -1) {
+                if (Array.IndexOf(excludedParams, paramName) != -1) {
                     continue;
                 }
                 var paramValue = ConfigurationManager.AppSettings.Get(paramName);
