@@ -34,24 +34,24 @@ namespace JalviTo
             string colsOrAllStar = "";
 
             //Concatenate all column names and make sure that all fields are checked
-            foreach (TableField qvxField in selectionInfo.First().Value)
+            foreach (TableField tableField in selectionInfo.First().Value)
             {
-                if (qvxField.checkbox == false)
+                if (tableField.checkbox == false)
                 {
                     selectAll = false;
                 }
                 else
                 {
-                    string tableName = qvxField.name;
-                    if (qvxField.alias != null && qvxField.alias.Length > 0)
+                    string fieldName = tableField.name;
+                    if (tableField.alias != null && tableField.alias.Length > 0)
                     {
                         selectAll = false; //If the user renamed a field the select all statement must be replaced
-                        tableName = tableName + " as " + qvxField.alias;
-                        fields.Add(tableName);
+                        fieldName = fieldName + " as " + tableField.alias;
+                        fields.Add(fieldName);
                     }
                     else
                     {
-                        fields.Add(qvxField.name);
+                        fields.Add(tableField.name);
                     }
                 }
             }
@@ -109,24 +109,24 @@ namespace JalviTo
             string colsOrAllStar = "";
 
             //Concatenate all column names and make sure that all fields are checked
-            foreach (TableField qvxField in selectionInfo.First().Value)
+            foreach (TableField tableField in selectionInfo.First().Value)
             {
-                if (qvxField.checkbox == false)
+                if (tableField.checkbox == false)
                 {
                     selectAll = false;
                 }
                 else
                 {
-                    string tableName = qvxField.name;
-                    if (qvxField.alias != null && qvxField.alias.Length > 0)
+                    string fieldName = tableField.name;
+                    if (tableField.alias != null && tableField.alias.Length > 0)
                     {
                         selectAll = false; //If the user renamed a field the select all statement must be replaced
                         // The brackets around the whole list close and reopen around " as ",
                         // giving for example [a] as [b].
-                        tableName = tableName + "] as [" + qvxField.alias;
+                        fieldName = fieldName + "] as [" + tableField.alias;
                     }
 
-                    fields.Add(tableName);
+                    fields.Add(fieldName);
                 }
             }
 
@@ -339,12 +339,12 @@ namespace JalviTo
                         }
                         else
                         {
-                            string tableName = tableField.name;
+                            string fieldName = tableField.name;
                             if (tableField.alias != null && tableField.alias.Length > 0)
                             {
                                 selectAll = false; //If the user renamed a field the select all statement must be replaced
-                                tableName = tableName + " AS " + tableField.alias;
-                                fieldList.Add(tableName);
+                                fieldName = fieldName + " AS " + tableField.alias;
+                                fieldList.Add(fieldName);
                             }
                             else
                             {
@@ -425,11 +425,11 @@ namespace JalviTo
                        if (splitColumnTag.Length == 2) //Must be param_name:tag
                        {
                             string fieldName = splitColumnTag[0];
-                            string dataBricksTag = "$" + handleRelateAndAliases(splitColumnTag[1], tableFields); //Note: We prefix a $ to make a supported label. Padding with dollars is supported. Not using them because labels are historically entered without prefixes for old data services.
+                            string tagLabel = "$" + handleRelateAndAliases(splitColumnTag[1], tableFields); //Note: We prefix a $ to make a supported label. Padding with dollars is supported. Not using them because labels are historically entered without prefixes for old data services.
                             
                             
                             //Empty tags and tags that have been removed in table field selection will not be added to the tagging statement.
-                            if (dataBricksTag.Length > 1)
+                            if (tagLabel.Length > 1)
                             {
                                 TableField tableField = tableFields.Find(x => x.name == fieldName);
                                 if (tableField != null && tableField.checkbox == true) //It can be the case that we have a different amount of tags then actual fields.
@@ -440,7 +440,7 @@ namespace JalviTo
                                         fieldName = tableField.alias;
                                     }
                                     
-                                    taggingList.Add("tag field [" + fieldName + "] with '" + dataBricksTag + "'; ");
+                                    taggingList.Add("tag field [" + fieldName + "] with '" + tagLabel + "'; ");
                                 }
                             }
                             
