@@ -82,23 +82,19 @@ namespace JalviTo
             // The wire escapes are read in one pass, so an escaped backslash followed by f or r
             // stays a backslash; quotes are escaped after that so that the added backslashes are
             // not rewritten.
-            string escapedStr = Regex.Replace(str, @"\\[\\fr]", match =>
+            return Regex.Replace(str, @"\\[\\fr]", match =>
                     match.Value == FIELD_SEPARATOR_ESCAPE ? SCRIPT_FIELD_SEPARATOR_ESCAPE :
                     match.Value == RECORD_SEPARATOR_ESCAPE ? SCRIPT_RECORD_SEPARATOR_ESCAPE : BACKSLASH_ESCAPE)
                 .Replace(DOUBLE_QUOTATION_MARK, SCRIPT_DOUBLE_QUOTATION_MARK_ESCAPE);
-
-            return escapedStr;
         }
 
         private string escape(string str)
         {
             // The escapes are read in one pass, so an escaped backslash followed by f or r stays a
             // backslash and that letter instead of becoming a tab or a newline.
-            string escapedStr = Regex.Replace(str, @"\\[\\fr]", match =>
+            return Regex.Replace(str, @"\\[\\fr]", match =>
                 match.Value == FIELD_SEPARATOR_ESCAPE ? FIELD_SEPARATOR.ToString() :
                 match.Value == RECORD_SEPARATOR_ESCAPE ? RECORD_SEPARATOR.ToString() : BACKSLASH.ToString());
-
-            return escapedStr;
         }
 
         /**

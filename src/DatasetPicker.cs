@@ -262,10 +262,10 @@ namespace JalviTo
                 {
                     if (entry.Value is ComboBox)
                     {
-                        var currentParam_ = dataset.parameters.Find(X => X.name.Equals(key, StringComparison.OrdinalIgnoreCase));
+                        var currentParam = dataset.parameters.Find(X => X.name.Equals(key, StringComparison.OrdinalIgnoreCase));
                         // Typed text matching an option label sends that option's key; any other
                         // typed text is sent as typed.
-                        if (currentParam_.options.ContainsValue(((ComboBox)entry.Value).Text))
+                        if (currentParam.options.ContainsValue(((ComboBox)entry.Value).Text))
                         {
                             value = (string)((ComboBox)entry.Value).SelectedValue;
                         }

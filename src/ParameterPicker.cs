@@ -291,9 +291,8 @@ namespace JalviTo
         private Dictionary<string, string> getStoredParameters(string operation)
         {
             string homePath = Path.GetTempPath();
-            string op = operation;
             // Example: the operation "Closest" is read from GA/closest.tmp under the temp folder.
-            string filePath = homePath + "/GA/" + op + ".tmp";
+            string filePath = homePath + "/GA/" + operation + ".tmp";
             Dictionary<string, string> deserializedParameterValues;
             // A missing, unreadable or malformed file, or one holding JSON null, yields an empty
             // dictionary, so the form falls back to defaults.

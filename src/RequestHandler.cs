@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Web.Script.Serialization;
 using QlikView.Qvx.QvxLibrary;
-using System.Security.Cryptography;
 
 
 namespace JalviTo 
@@ -44,12 +43,8 @@ namespace JalviTo
                 throw new QvxPleaseSendReplyException(QvxResult.QVX_CONNECT_FAILED, "Server URL is missing");
             }
 
-            string tableName = query_;
-            // The whole query text is passed as the table name with the "execute" action.
-            CsvStreamReader response = Utils.executeRequest(serverUrl, tableName, "execute", false);
-            List<QvxTable> tables = response.getTables();
-
-            return tables;
+            // The whole query text is sent with the "execute" action.
+            return Utils.executeRequest(serverUrl, query_, "execute", false).getTables();
         }
     }
 }

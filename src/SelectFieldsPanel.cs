@@ -196,7 +196,7 @@ namespace JalviTo
                     tableFieldItem.checkbox = true;
                     tableFieldItem.name = qvxTable.Fields[i].FieldName;
                     tableFieldItem.type = qlikTypeToString(qvxTable.Fields[i].Type);
-                    tableFieldList.Add((tableFieldItem));
+                    tableFieldList.Add(tableFieldItem);
                 }
                 dict.Add(qvxTable.TableName, tableFieldList);
             }
@@ -288,10 +288,10 @@ namespace JalviTo
             };
 
             //Add Type row
-            System.Windows.Forms.DataGridViewCell TypeCellTemplate = new System.Windows.Forms.DataGridViewTextBoxCell();
+            System.Windows.Forms.DataGridViewCell typeCellTemplate = new System.Windows.Forms.DataGridViewTextBoxCell();
             System.Windows.Forms.DataGridViewTextBoxColumn typeColumn = new System.Windows.Forms.DataGridViewTextBoxColumn()
             {
-                CellTemplate = TypeCellTemplate,
+                CellTemplate = typeCellTemplate,
                 DisplayIndex = 3,
                 Name = "type",
                 HeaderText = "Type",
