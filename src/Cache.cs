@@ -83,15 +83,15 @@ namespace JalviTo
                 switch (ran.Next(1, 4))
                 {
                     // '[' directly follows 'Z', so this range covers 'A' through 'Z'.
-                    case 1: arr[i] = (Char)ran.Next((int)'A', (int)'['); // A-Z
+                    case 1: arr[i] = (Char)ran.Next('A', '['); // A-Z
                         break;
                     // '{' directly follows 'z', so this range covers 'a' through 'z'.
-                    case 2: arr[i] = (Char)ran.Next((int)'a', (int)'{'); // a-z
+                    case 2: arr[i] = (Char)ran.Next('a', '{'); // a-z
                         break;
                     // ':' directly follows '9', so this range covers '0' through '9'.
-                    case 3: arr[i] = (Char)ran.Next((int)'0', (int)':'); // 0-9
+                    case 3: arr[i] = (Char)ran.Next('0', ':'); // 0-9
                         break;
-                    default: arr[i] = (Char)ran.Next((int)'A', (int)'Z'); // A-Z
+                    default: arr[i] = (Char)ran.Next('A', 'Z'); // A-Z
                         break;
                 }
 
