@@ -81,12 +81,13 @@ namespace JalviTo
             Dictionary<string, string> returnValue = new Dictionary<string, string>();
             returnValue.Add(selectionInfo.First().Key, evalScript);
 
+            //Table names skip the first, which is already stored, and those that got no load script
+            List<string> cachedTableNames = selectionInfo.Keys.Skip(1).Where(key => selectionInfo[key].Any(field => field.checkbox == true)).ToList();
+
             //Create the inline datasource load scripts
             for (int i = 0; i < cacheStrings.Count; i++)
             {   
-                //Table names skip the first, which is already stored, and those that got no load script
-                string tableName = selectionInfo.Keys.Skip(1).Where(key => selectionInfo[key].Any(field => field.checkbox == true)).ElementAt(i);
-                returnValue.Add(tableName, cacheStrings[i]);
+                returnValue.Add(cachedTableNames[i], cacheStrings[i]);
             }
 
             return returnValue;
